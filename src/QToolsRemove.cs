@@ -64,7 +64,7 @@ namespace QTools.Remove {
     foreach(var name in Files){var p=SafeFile(item,name); if(File.Exists(p)) try{using(File.Open(p,FileMode.Open,FileAccess.Read,FileShare.None)){}}catch(IOException){throw new IOException("실행 중인 Q-TOOLS 프로그램을 종료해 주세요. ("+name+")");}}
     // Refuses to run from inside the folder being removed, since this executable could not delete
     // itself and the folder would be left behind.
-    if(Path.GetFullPath(Application.ExecutablePath).StartsWith(item.Folder+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("통합삭제프로그램을 다운로드 폴더로 옮긴 뒤 실행해 주세요."); }
+    if(Path.GetFullPath(Application.ExecutablePath).StartsWith(item.Folder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("통합삭제프로그램을 다운로드 폴더로 옮긴 뒤 실행해 주세요."); }
   /// <summary>
   /// The marker files and Uninstall.exe are held back, so an interrupted run still leaves a folder
   /// that Inspect recognizes; Uninstall.exe goes last, then the markers only in CompleteFiles.
@@ -74,12 +74,12 @@ namespace QTools.Remove {
   /// Any failure to resolve the shortcut target counts as "not ours", so unreadable or link
   /// shortcuts are kept.
   /// </summary>
-  static bool PointsTo(string shortcut,Installation item){ object shell=null,link=null; try{ if(!File.Exists(shortcut)||(File.GetAttributes(shortcut)&FileAttributes.ReparsePoint)!=0)return false; var type=Type.GetTypeFromProgID("WScript.Shell"); shell=Activator.CreateInstance(type); link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{shortcut}); var target=(string)link.GetType().InvokeMember("TargetPath",BindingFlags.GetProperty,null,link,null); return Path.GetFullPath(target).StartsWith(item.Folder+"\\",StringComparison.OrdinalIgnoreCase);}catch{return false;}finally{if(link!=null)Marshal.ReleaseComObject(link); if(shell!=null)Marshal.ReleaseComObject(shell);} }
+  static bool PointsTo(string shortcut,Installation item){ object shell=null,link=null; try{ if(!File.Exists(shortcut)||(File.GetAttributes(shortcut)&FileAttributes.ReparsePoint)!=0)return false; var type=Type.GetTypeFromProgID("WScript.Shell"); shell=Activator.CreateInstance(type); link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{shortcut}); var target=(string)link.GetType().InvokeMember("TargetPath",BindingFlags.GetProperty,null,link,null); return Path.GetFullPath(target).StartsWith(item.Folder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);}catch{return false;}finally{if(link!=null)Marshal.ReleaseComObject(link); if(shell!=null)Marshal.ReleaseComObject(shell);} }
   public static void Finish(Installation item){
     // A registry key is deleted only if its recorded location resolves to this folder, or, with no
     // location, its UninstallString starts with this folder's quoted Uninstall.exe; keys of
     // another copy survive.
-    foreach(var p in item.Registrations){ foreach(var root in new[]{@"Software\Rentano\"+p.Key,UninstallKey+p.Key}){ using(var k=Registry.CurrentUser.OpenSubKey(root)){ if(k==null)continue; var value=k.GetValue(root.StartsWith(UninstallKey)?"InstallLocation":"InstallDir") as string; if(string.IsNullOrEmpty(value)){var us=k.GetValue("UninstallString") as string; if(us==null||!us.StartsWith("\""+item.Folder+"\\Uninstall.exe\"",StringComparison.OrdinalIgnoreCase))continue;}
+    foreach(var p in item.Registrations){ foreach(var root in new[]{@"Software\Rentano\"+p.Key,UninstallKey+p.Key}){ using(var k=Registry.CurrentUser.OpenSubKey(root)){ if(k==null)continue; var value=k.GetValue(root.StartsWith(UninstallKey)?"InstallLocation":"InstallDir") as string; if(string.IsNullOrEmpty(value)){var us=k.GetValue("UninstallString") as string; if(us==null||!us.StartsWith("\""+item.Folder+Path.DirectorySeparatorChar+"Uninstall.exe\"",StringComparison.OrdinalIgnoreCase))continue;}
       else if(!Path.GetFullPath(value).TrimEnd('\\').Equals(item.Folder,StringComparison.OrdinalIgnoreCase))continue; }Registry.CurrentUser.DeleteSubKeyTree(root,false);}}
     foreach(var p in Products){ foreach(var name in new[]{p.Name,p.Legacy}){ var lnk=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),name+".lnk"); if(PointsTo(lnk,item))File.Delete(lnk);
       // Start-menu folders are removed only once empty, so shortcuts that do not point into this

@@ -37,6 +37,9 @@ namespace QTools.Remove.Tests {
     Assert.Equal(new[]{"my.txt"},Directory.GetFiles(kept).Select(Path.GetFileName)); Assert.False(Directory.Exists(gone));
     Assert.False(Key(@"Software\Rentano\QPlayer")); Assert.True(Key(Uninstall+"QPlayer")); }
 
+  [Fact] public void FinishDeletesUninstallKeyNamingThisUninstallExe(){ var folder=Plant("QChanger"); Reg(Uninstall+"QChanger","UninstallString","\""+Path.Combine(folder,"Uninstall.exe")+"\" /S");
+    var item=Removal.Scan().Single(); Removal.RemoveFiles(item); Removal.Finish(item); Assert.False(Key(Uninstall+"QChanger")); }
+
   [Fact] public void InspectRefusesWrongMarkersAndLinkedFolders(){ var p=P("QTools");
     Assert.Null(Removal.Inspect(Plant("QTools",Path.Combine(tmp,"a"),"QPlayer 1.0|RENTANO"),p));
     Assert.Null(Removal.Inspect(Plant("QTools",Path.Combine(tmp,"b"),"QTools 1.0|OTHER"),p));
