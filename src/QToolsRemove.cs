@@ -47,10 +47,10 @@ namespace QTools.Remove {
       using(var k2=Registry.CurrentUser.OpenSubKey(UninstallKey+p.Key)) if(k2!=null)candidates.Add(k2.GetValue("InstallLocation") as string);
       // Blank candidates are dropped and duplicates compared case-insensitively, so one folder
       // named by both the default path and a registry value is inspected once per product.
-      foreach(var f in candidates.Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase)){ var set=Inspect(f,p); if(set==null)continue;
+      foreach(var f in candidates.Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase)){ var found=Inspect(f,p); if(found==null)continue;
         // Installations are keyed by normalized folder, so one folder found for several products
         // appears once and collects every product in Registrations for later registry cleanup.
-        var existing=result.FirstOrDefault(x=>x.Folder.Equals(set.Folder,StringComparison.OrdinalIgnoreCase)); if(existing==null){result.Add(existing=set);}
+        var existing=result.FirstOrDefault(x=>x.Folder.Equals(found.Folder,StringComparison.OrdinalIgnoreCase)); if(existing==null){result.Add(existing=found);}
         if(!existing.Registrations.Contains(p))existing.Registrations.Add(p); } }
     return result;}
   /// <summary>
