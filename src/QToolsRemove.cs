@@ -37,7 +37,7 @@ namespace QTools.Remove {
     // The whole trimmed marker must read as the product key, whitespace, a version without "|" or
     // line breaks, then "|", then "RENTANO"; the version group is used when the exe has no file
     // version.
-    string text=File.ReadAllText(pkg).Trim(); var m=Regex.Match(text,"^"+Regex.Escape(product.Key)+@"\s+([^|\r\n]+)\s*\|\s*RENTANO$"); if(!m.Success)return null;
+    var m=Regex.Match(File.ReadAllText(pkg).Trim(),"^"+Regex.Escape(product.Key)+@"\s+([^|\r\n]+)\s*\|\s*RENTANO$"); if(!m.Success)return null;
     var exe=Path.Combine(folder,product.Exe); var version=File.Exists(exe)?FileVersionInfo.GetVersionInfo(exe).FileVersion:null;
     return new Installation{Folder=folder,Product=product,Version=string.IsNullOrWhiteSpace(version)?m.Groups[1].Value:version};}catch{return null;} }
   public static List<Installation> Scan(){ var result=new List<Installation>();
@@ -74,7 +74,7 @@ namespace QTools.Remove {
   /// Any failure to resolve the shortcut target counts as "not ours", so unreadable or link
   /// shortcuts are kept.
   /// </summary>
-  static bool PointsTo(string shortcut,Installation item){ object shell=null,link=null; try{ if(!File.Exists(shortcut)||(File.GetAttributes(shortcut)&FileAttributes.ReparsePoint)!=0)return false; var type=Type.GetTypeFromProgID("WScript.Shell"); shell=Activator.CreateInstance(type); link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{shortcut}); var target=(string)link.GetType().InvokeMember("TargetPath",BindingFlags.GetProperty,null,link,null); return Path.GetFullPath(target).StartsWith(item.Folder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);}catch{return false;}finally{if(link!=null)Marshal.ReleaseComObject(link); if(shell!=null)Marshal.ReleaseComObject(shell);} }
+  static bool PointsTo(string shortcut,Installation item){ object shell=null,link=null; try{ if(!File.Exists(shortcut)||(File.GetAttributes(shortcut)&FileAttributes.ReparsePoint)!=0)return false; shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); link=shell.GetType().InvokeMember("CreateShortcut",BindingFlags.InvokeMethod,null,shell,new object[]{shortcut}); var target=(string)link.GetType().InvokeMember("TargetPath",BindingFlags.GetProperty,null,link,null); return Path.GetFullPath(target).StartsWith(item.Folder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);}catch{return false;}finally{if(link!=null)Marshal.ReleaseComObject(link); if(shell!=null)Marshal.ReleaseComObject(shell);} }
   public static void Finish(Installation item){
     // A registry key is deleted only if its recorded location resolves to this folder, or, with no
     // location, its UninstallString starts with this folder's quoted Uninstall.exe; keys of
